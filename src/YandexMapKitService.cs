@@ -27,7 +27,7 @@ public static class YandexMapKitMauiAppBuilderExtensions
         
         builder.ConfigureMauiHandlers(handlers =>
         {
-            handlers.AddHandler(typeof(Map), typeof(MapHandler));
+            handlers.AddHandler(typeof(Views.Map), typeof(MapHandler));
         });
 
         return builder;

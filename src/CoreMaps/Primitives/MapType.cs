@@ -1,0 +1,8 @@
+namespace YandexMapKit.Maui.CoreMaps.Primitives;
+
+public enum MapType
+{
+	Street,
+	Satellite,
+	Hybrid
+}
