@@ -3,9 +3,11 @@ using System.Linq;
 using Android.OS;
 using Com.Yandex.Mapkit.Map;
 using Microsoft.Maui;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Platform;
 using Xunit;
+using YandexMapKit.Maui.CoreMaps.Primitives;
 using YandexMapKit.Maui.Handlers.Map;
 using Map = YandexMapKit.Maui.Views.Map;
 using Pin = YandexMapKit.Maui.Views.Pin;
@@ -50,6 +52,13 @@ static class Host
 		Assert.Equal(pins.Select(p => p.MarkerId).ToHashSet(), placemarks.ToHashSet<object?>());
 		Assert.All(pins, p => Assert.Equal(new(p.Location!.Latitude, p.Location.Longitude), ((IPlacemarkMapObject)p.MarkerId!).Geometry));
 	}
+
+	/// <summary>
+	/// Whether the region holds the location, give or take the float rounding of the camera's zoom.
+	/// </summary>
+	public static bool Shows(this MapSpan region, Location location) =>
+		Math.Abs(location.Latitude - region.Center.Latitude) <= region.LatitudeDegrees / 2 + 1e-5 &&
+		Math.Abs(location.Longitude - region.Center.Longitude) <= region.LongitudeDegrees / 2 + 1e-5;
 
 	/// <summary>
 	/// The header of a PNG of the given size, which is what the decoder reads.
