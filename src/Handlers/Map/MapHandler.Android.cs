@@ -244,7 +244,7 @@ public partial class MapHandler
 			var span = SpanFromCorners(new[]
 			{
 				region.TopLeft, region.TopRight, region.BottomLeft, region.BottomRight
-			}.Select(static p => new Location(p.Latitude, p.Longitude)));
+			});
 			VirtualView.VisibleRegion = span;
 		});
 	}
@@ -568,7 +568,7 @@ public partial class MapHandler
 	/// longitude is wrapped into [-180,180): for west 170 and east 190 the midpoint 180 becomes
 	/// -180.
 	/// </summary>
-	static MapSpan SpanFromCorners(IEnumerable<Location> corners)
+	static MapSpan SpanFromCorners(IEnumerable<Point> corners)
 	{
 		var points = corners.ToArray();
 		var south = points.Min(static p => p.Latitude);
