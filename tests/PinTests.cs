@@ -108,16 +108,20 @@ public class PinTests
 		Assert.Same(plain.MarkerId, Assert.Single(native.MapObjects.Objects.OfType<IPlacemarkMapObject>()));
 		Assert.Equal(96, Assert.Single(clustered.Clusters).Appearance.Icon!.Bitmap.Width);
 		plain.IsClusteringEnabled = true;
+		Assert.Empty(native.MapObjects.Objects.OfType<IPlacemarkMapObject>());
+		Host.Run();
+		apart.Location = new Location(55.751, 37.621);
+		Host.Run();
+		Assert.Equal(4, Assert.Single(clustered.Clusters).Size);
 		map.ClusterIconFactory = size => Host.Png(size, size);
 		Host.Run();
-		Assert.Empty(native.MapObjects.Objects.OfType<IPlacemarkMapObject>());
 		var cluster = Assert.Single(clustered.Clusters);
-		Assert.Equal(3, cluster.Appearance.Icon!.Bitmap.Width);
+		Assert.Equal(4, cluster.Appearance.Icon!.Bitmap.Width);
 
 		IReadOnlyList<IMapPin>? tapped = null;
 		map.ClusterTapped += (_, e) => tapped = e.Pins;
 		native.Tap(cluster.Appearance.Geometry);
-		Assert.Equal(new IMapPin[] { near, nearToo, plain }, tapped);
+		Assert.Equal(new IMapPin[] { near, nearToo, apart, plain }, tapped);
 		Host.Run(() => map.VisibleRegion is not null);
 		Assert.True(native.CameraPosition.Zoom > 10);
 		Assert.All(tapped!, p => Assert.True(map.VisibleRegion!.Shows(p.Location!)));
