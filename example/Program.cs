@@ -28,7 +28,8 @@ map.Pins.Add(new Pin { Location = new Location(59.9398, 30.3146) });
 map.PinTapped += (_, pin) => Console.WriteLine($"pin tapped at {At(new Point(pin.Location!.Latitude, pin.Location.Longitude))}");
 
 var mapView = ((IMapHandler)map.ToHandler(new MauiContext(app.Services))).PlatformView;
-// Android's layout pass gives the view its size.
+// Android's layout pass measures the view, then gives it its size.
+mapView.Measure(1080, 1920);
 mapView.Layout(0, 0, 1080, 1920);
 map.MoveToRegion(new MapSpan(new Location(57.8, 34.0), 5, 8));
 Looper.RunUntil(() => map.VisibleRegion is not null);

@@ -252,9 +252,7 @@ namespace Android.Graphics
 
 		public enum Align
 		{
-			Left,
-			Center,
-			Right
+			Center
 		}
 	}
 }

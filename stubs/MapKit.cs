@@ -10,7 +10,6 @@ using Android.Content;
 using Android.Graphics;
 using Android.Views;
 using Com.Yandex.Mapkit.Geometry;
-using Com.Yandex.Mapkit.Layers;
 using Com.Yandex.Mapkit.Map;
 using Com.Yandex.Mapkit.User_location;
 using Com.Yandex.Runtime.Image;
@@ -123,7 +122,6 @@ namespace Com.Yandex.Mapkit.Map
 
 	public enum CameraUpdateReason
 	{
-		Gestures,
 		Application
 	}
 
@@ -476,8 +474,6 @@ namespace Com.Yandex.Mapkit.User_location
 	public interface IUserLocationObjectListener
 	{
 		void OnObjectAdded(IUserLocationView view);
-		void OnObjectRemoved(IUserLocationView view);
-		void OnObjectUpdated(IUserLocationView view, IObjectEvent objectEvent);
 	}
 
 	public sealed class UserLocationLayer : IUserLocationLayer
