@@ -21,7 +21,8 @@ public class CameraTests
 
 		map.MoveToRegion(span);
 		Host.Run();
-		Assert.True(map.VisibleRegion!.Shows(new Location(53, 34)) && map.VisibleRegion.Shows(new Location(57, 40)));
+		var region = map.VisibleRegion!;
+		Assert.True(region.Shows(new Location(53, 34)) && region.Shows(new Location(57, 40)));
 		native.Move(native.CameraPosition with { Azimuth = 30, Tilt = 10 }, new Animation(Animation.Type.Smooth, 0), null);
 		map.FocusOn(new Location(10, 20));
 		Assert.Equal(native.CameraPosition with { Target = new Point(10, 20), Azimuth = 30, Tilt = 10 }, native.CameraPosition);
