@@ -15,7 +15,7 @@ using Point = Com.Yandex.Mapkit.Geometry.Point;
 
 if (args.Length == 0)
 {
-	Console.Error.WriteLine("usage: dotnet run --project example -- <MapKit API key>");
+	Console.Error.WriteLine("usage: dotnet run --project example -- YOUR_API_KEY");
 	return 1;
 }
 
