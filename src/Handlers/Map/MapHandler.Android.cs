@@ -358,7 +358,7 @@ public partial class MapHandler
 
 		var bitmap = Helpers.DrawableToBitmap(drawable);
 
-		return bitmap is null ? null : ImageProvider.FromBitmap(bitmap) ?? null;
+		return bitmap is null ? null : ImageProvider.FromBitmap(bitmap);
 	}
 
 	void AttachPins(IMap map)
@@ -374,7 +374,6 @@ public partial class MapHandler
 
 		DetachPins();
 
-		_observablePins = pins;
 		_observablePins = pins;
 		_observablePins.CollectionChanged += OnPinsCollectionChanged;
 
@@ -804,7 +803,7 @@ public partial class MapHandler
 		if (platformHandler._clusteredPins.Remove(marker))
 			platformHandler._clusters!.Remove(marker);
 		else
-			platformHandler.PlatformView!.MapWindow!.Map.MapObjects.Remove(marker);
+			platformHandler.PlatformView.MapWindow!.Map.MapObjects.Remove(marker);
 	}
 
 	public static void PlatformClearAllPins(IMapHandler handler)
