@@ -31,7 +31,6 @@ using Point = Com.Yandex.Mapkit.Geometry.Point;
 using Animation = Com.Yandex.Mapkit.Animation;
 using IMap = YandexMapKit.Maui.CoreMaps.Core.IMap;
 using Microsoft.Extensions.Logging;
-using IOCancel = System.OperationCanceledException;
 
 namespace YandexMapKit.Maui.Handlers.Map;
 
@@ -776,7 +775,7 @@ public partial class MapHandler
 				marker.SetIcon(icon);
 			}
 		}
-		catch (IOCancel)
+		catch (OperationCanceledException)
 		{
 		}
 		catch (Exception exc)
