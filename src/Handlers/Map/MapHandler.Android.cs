@@ -64,7 +64,7 @@ public partial class MapHandler
 	/// separately.
 	/// </summary>
 	readonly HashSet<IMapPin> _subscribedPins = new(ReferenceEqualityComparer.Instance);
-	readonly HashSet<IPlacemarkMapObject> _clusteredPins = [];
+	readonly HashSet<IPlacemarkMapObject> _clusteredMarkers = [];
 	/// <summary>
 	/// Counts icon requests per marker, so that an image which finishes loading late can see it is
 	/// no longer the latest request.
@@ -351,9 +351,9 @@ public partial class MapHandler
 
 	static async Task<ImageProvider?> GetImageProvider(ImageSource imageSource, IMauiContext mauiContext)
 	{
-		var androidImageProvider = await imageSource.GetPlatformImageAsync(mauiContext);
+		var platformImage = await imageSource.GetPlatformImageAsync(mauiContext);
 
-		if (androidImageProvider?.Value is not Drawable drawable) return null;
+		if (platformImage?.Value is not Drawable drawable) return null;
 
 		var bitmap = Helpers.DrawableToBitmap(drawable);
 
@@ -615,13 +615,13 @@ public partial class MapHandler
 			foreach (var (marker, pin) in _pinsMap)
 			{
 				pin.MarkerId = null;
-				if (!_clusteredPins.Contains(marker))
+				if (!_clusteredMarkers.Contains(marker))
 					platformView.MapWindow.Map.MapObjects.Remove(marker);
 			}
 		}
 
 		_pinsMap.Clear();
-		_clusteredPins.Clear();
+		_clusteredMarkers.Clear();
 		_iconRevisions.Clear();
 		if (_clusters is not null && platformView.MapWindow is not null)
 			platformView.MapWindow.Map.MapObjects.Remove(_clusters);
@@ -719,7 +719,7 @@ public partial class MapHandler
 			: platformHandler.PlatformView.MapWindow!.Map.MapObjects.AddPlacemark();
 		marker.Geometry = new Point(pin.Location.Latitude, pin.Location.Longitude);
 		if (clustering)
-			platformHandler._clusteredPins.Add(marker);
+			platformHandler._clusteredMarkers.Add(marker);
 		platformHandler._pinsMap.Add(marker, pin);
 		pin.MarkerId = marker;
 
@@ -799,7 +799,7 @@ public partial class MapHandler
 
 		// A marker must be removed from the collection that owns it, which is either the cluster
 		// collection or the main MapObjects.
-		if (platformHandler._clusteredPins.Remove(marker))
+		if (platformHandler._clusteredMarkers.Remove(marker))
 			platformHandler._clusters!.Remove(marker);
 		else
 			platformHandler.PlatformView.MapWindow!.Map.MapObjects.Remove(marker);
@@ -893,14 +893,14 @@ public partial class MapHandler
 			_onLongTap = onLongTap;
 		}
 
-		public void OnMapLongTap(Com.Yandex.Mapkit.Map.IMap p0, Point p1)
+		public void OnMapLongTap(Com.Yandex.Mapkit.Map.IMap map, Point point)
 		{
-			_onLongTap?.Invoke(p1);
+			_onLongTap?.Invoke(point);
 		}
 
-		public void OnMapTap(Com.Yandex.Mapkit.Map.IMap p0, Point p1)
+		public void OnMapTap(Com.Yandex.Mapkit.Map.IMap map, Point point)
 		{
-			_onTap?.Invoke(p1);
+			_onTap?.Invoke(point);
 		}
 	}
 
