@@ -729,8 +729,7 @@ public partial class MapHandler
 	public static void PlatformUpdatePin(IMapHandler handler, IMapPin pin)
 	{
 		var platformHandler = (MapHandler)handler;
-		var pair = platformHandler._pinsMap.FirstOrDefault(kvp => kvp.Value == pin);
-		var marker = pair.Key;
+		var marker = platformHandler._pinsMap.FirstOrDefault(kvp => kvp.Value == pin).Key;
 
 		// Clearing a location removes the marker, and setting a location on an unmapped pin adds
 		// one.
@@ -788,8 +787,7 @@ public partial class MapHandler
 	public static void PlatformRemovePin(IMapHandler handler, IMapPin pin)
 	{
 		var platformHandler = (MapHandler)handler;
-		var pair = platformHandler._pinsMap.FirstOrDefault(kvp => kvp.Value == pin);
-		var marker = pair.Key;
+		var marker = platformHandler._pinsMap.FirstOrDefault(kvp => kvp.Value == pin).Key;
 		if (marker is null)
 			return;
 
