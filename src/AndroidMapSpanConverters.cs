@@ -15,7 +15,7 @@ public static class AndroidMapSpanConverters
 {
     /// <summary>
     /// Computes the zoom level for a span:
-    ///   zoom = log2(EarthEquatorGroundResolution * cos(latRad) / (groundResolution * textureSize))
+    ///   zoom = log2(EarthCircumference * cos(latRad) / (groundResolution * textureSize))
     ///   groundResolution = max( geoWidthMeters / max(1, viewWidthPx),
     ///                           geoHeightMeters / max(1, viewHeightPx) )
     /// 
@@ -24,18 +24,18 @@ public static class AndroidMapSpanConverters
     public static double ComputeZoom(MapSpan span, double widthPx, double heightPx)
     {
         var latRad = span.Center.Latitude * System.Math.PI / 180.0;
-        var earthEquatorGroundResolution = 2 * System.Math.PI * 6371000.0;
+        var earthCircumference = 2 * System.Math.PI * 6371000.0;
         // Width shrinks with cos(latitude) because meridians converge; at latitude 60 a degree of
         // longitude spans half its equatorial length.
-        var geoWidthM = earthEquatorGroundResolution * System.Math.Cos(latRad) * (span.LongitudeDegrees / 360.0);
-        var geoHeightM = earthEquatorGroundResolution * (span.LatitudeDegrees / 360.0);
+        var geoWidthM = earthCircumference * System.Math.Cos(latRad) * (span.LongitudeDegrees / 360.0);
+        var geoHeightM = earthCircumference * (span.LatitudeDegrees / 360.0);
         // Taking the coarser of the two axis resolutions keeps the whole span visible,
         // letterboxing the other axis; a size of 0 px is treated as 1 to avoid dividing by zero.
         var groundResolution = System.Math.Max(geoWidthM / System.Math.Max(1, widthPx),
                                                geoHeightM / System.Math.Max(1, heightPx));
         // 256 is the tile edge in pixels; the result is clamped to 2..20, so a tiny or huge span
         // does not round-trip exactly through FromCenterZoom.
-        return System.Math.Clamp(System.Math.Log(earthEquatorGroundResolution * System.Math.Cos(latRad)
+        return System.Math.Clamp(System.Math.Log(earthCircumference * System.Math.Cos(latRad)
                                                  / (groundResolution * 256.0), 2.0), 2.0, 20.0);
     }
 
